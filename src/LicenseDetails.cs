@@ -1,0 +1,1 @@
+internal record LicenseDetails(bool IsTrial, DateOnly? ExpiryDate, int? SeatCount, string Edition);

@@ -1,0 +1,17 @@
+using System;
+using Autofac;
+
+namespace Oblatix.ManicTime.Server.ActiveDirectory
+{
+    public static class ActiveDirectoryConfigurationExtensions
+    {
+        public static ContainerBuilder RegisterActiveDirectory(this ContainerBuilder builder)
+        {
+            if (OperatingSystem.IsWindows())
+            {
+                builder.RegisterType<WindowsActiveDirectoryApi>().As<IActiveDirectoryApi>().SingleInstance();
+            }
+            return builder;
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Oblatix.ManicTime.Server.ActiveDirectory
+{
+    public record ActiveDirectoryDomain(string Name);
+}
