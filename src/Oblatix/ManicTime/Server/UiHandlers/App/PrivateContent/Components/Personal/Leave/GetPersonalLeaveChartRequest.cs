@@ -35,7 +35,7 @@ public class GetPersonalLeaveChartRequestHandler(
         var to = new DateOnly(request.Year == 0 ? DateTime.UtcNow.Year : request.Year, 12, 31);
 
         var rangeService = _rangeServiceProvider.Create();
-        var allLeaves = await _leaveService.GetWithUserAsync(request.Year, false, cancellationToken).ConfigureAwait(false);
+        var allLeaves = await _leaveService.GetWithUserAsync(from.Year, false, cancellationToken).ConfigureAwait(false);
 
         var settings = _appSettings.GetSnapshot();
 

@@ -1,0 +1,10 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines;
+
+public enum TagEditorUpdateType
+{
+    /// <summary>A tag.</summary>
+    Group,
+
+    /// <summary>A tag combination.</summary>
+    GroupList
+}

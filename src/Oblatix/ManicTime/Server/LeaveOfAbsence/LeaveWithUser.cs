@@ -1,0 +1,6 @@
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.LeaveOfAbsence
+{
+    public record LeaveWithUser(Leave Leave, ServerUser? User);
+}

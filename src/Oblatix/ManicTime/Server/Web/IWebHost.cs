@@ -1,0 +1,16 @@
+using System.Reflection;
+using Oblatix.ManicTime.Shared.Logging;
+
+namespace Oblatix.ManicTime.Server.Web
+{
+    public interface IWebHost
+    {
+        string? Url { get; }
+
+        void Initialize<TStartup>(Assembly[] additionalControllerAssemblies, FileLoggerWriter fileLoggerWriter) where TStartup : class;
+
+        bool Start();
+
+        void Stop(string reason);
+    }
+}

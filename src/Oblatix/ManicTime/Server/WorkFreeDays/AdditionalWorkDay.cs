@@ -1,0 +1,4 @@
+namespace Oblatix.ManicTime.Server.WorkFreeDays
+{
+    public record AdditionalWorkDay(string? Name);
+}

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.Mediator
+{
+    public interface IRequest<TResponse>
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Mediator
+{
+    public interface IRequestHandler<in TRequest, TResponse> where TRequest : IRequest<TResponse>
+    {
+        Task<TResponse> Handle(TRequest request, CancellationToken cancellationToken);
+    }
+}

@@ -1,0 +1,4 @@
+namespace Oblatix.ManicTime.Shared
+{
+    public class NotFoundException(string message) : Exception(message);
+}

@@ -1,0 +1,4 @@
+namespace Oblatix.ManicTime.Shared
+{
+    public class OperationValidationException(string message) : Exception(message);
+}

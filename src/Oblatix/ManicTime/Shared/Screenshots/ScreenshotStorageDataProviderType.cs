@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Screenshots
+{
+    public enum ScreenshotStorageDataProviderType
+    {
+        LocalDisk
+    }
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.StartupServices
+{
+    public enum StorageDataProviderType
+    {
+        SQLite
+    }
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Time
+{
+    public static class DateOnlyExtensions
+    {
+        public static bool IsWeekend(this DateOnly date) => date.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday;
+    }
+}

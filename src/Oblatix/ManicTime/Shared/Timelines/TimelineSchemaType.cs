@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.Timelines;
+
+public record TimelineSchemaType(string Name);
