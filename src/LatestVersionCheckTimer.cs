@@ -19,9 +19,9 @@ internal class LicenseSettingsUpdater
     public async Task UpdateLicenseAsync(ProductKey request, CancellationToken ct = default)
     {
         // Get data
-        if (request.KeyType == ProductKeyType.Standard)
+        if (request.KeyType == KeyKind.Licensed)
         {
-            var details = _licenseCatalog.FindLicense(request.Prefix, request.Suffix);
+            var details = _licenseCatalog.LookupLicense(request.Prefix, request.Suffix);
             if (details == null)
             {
                 throw new InvalidOperationException("Fetching latest version information failed.");
@@ -50,6 +50,7 @@ public class LicensingModule() : Autofac.Module
     {
         builder.RegisterType<LicenseLoader>().SingleInstance();
         builder.RegisterType<LicenseSettingsUpdater>().SingleInstance();
+        builder.RegisterType<LicenseCatalog>().SingleInstance();
     }
 }
 

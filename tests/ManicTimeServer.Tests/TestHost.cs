@@ -21,11 +21,13 @@ public static class TestHost
 
     public static string NewDataDir() => Directory.CreateTempSubdirectory("mts-").FullName;
 
-    public static IServiceProvider CreateServices(out string dataDir, IAuthorizationTokenAccessor? token = null)
+    public static IServiceProvider CreateServices(out string dataDir, IAuthorizationTokenAccessor? token = null) =>
+        CreateServices(dataDir = NewDataDir(), token);
+
+    public static IServiceProvider CreateServices(string dataDir, IAuthorizationTokenAccessor? token = null)
     {
         CipherSetup.InitializeKey();
         CipherSetup.InitializeIv();
-        dataDir = NewDataDir();
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["DataDir"] = dataDir,

@@ -55,7 +55,7 @@ namespace Oblatix.ManicTime.Server.Users
             return result;
         }
 
-        public async Task<ServerUser?> CreateUserAsync(IUserSource manicTimeUserSource, CancellationToken cancellationToken)
+        public async Task<ServerUser?> CreateManicTimeUserAsync(IUserSource manicTimeUserSource, CancellationToken cancellationToken)
         {
             using var t = Profiler.Task(nameof(UserService) + "." + nameof(CreateUserAsync));
             var manicTimeUser = (ManicTimeUser)manicTimeUserSource;

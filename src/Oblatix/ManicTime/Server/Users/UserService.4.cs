@@ -24,7 +24,7 @@ namespace Oblatix.ManicTime.Server.Users
             if (user == null || user.Deleted)
                 return;
             user = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
-            await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+            await RemoveAllDeletedUserReferencesAsync(cancellationToken).ConfigureAwait(false);
         }
 
         public async Task DeleteUserCustomWorkTime(int userId, CancellationToken cancellationToken)

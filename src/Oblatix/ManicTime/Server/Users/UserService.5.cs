@@ -1,11 +1,7 @@
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Repository;
-using Oblatix.ManicTime.Shared.Tenants;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.UserSettings;
-using Oblatix.ManicTime.Shared.Utilities;
 
 namespace Oblatix.ManicTime.Server.Users
 {
@@ -45,7 +41,7 @@ namespace Oblatix.ManicTime.Server.Users
         }
 
         /// <inheritdoc />
-        public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
+        public async Task<ServerUser> GetByUserTypeAndKeyAsync(IUserSource userSource, CancellationToken cancellationToken)
         {
             using (Profiler.Task("UserService.GetAsync"))
             {

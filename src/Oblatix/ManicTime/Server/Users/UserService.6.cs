@@ -93,7 +93,7 @@ namespace Oblatix.ManicTime.Server.Users
         /// Locks a user account with the given user source.
         /// The resulting user won't be able to log in to any device anymore.
         /// </summary>
-        public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken = default)
+        public async Task<ServerUser> LockManicTimeUserAsync(IUserSource user, CancellationToken cancellationToken = default)
         {
             using var task = Profiler.Task(nameof(UserService) + "." + nameof(LockUserAsync));
             var manicTimeUser = (ManicTimeUser)user;
@@ -119,7 +119,7 @@ namespace Oblatix.ManicTime.Server.Users
         /// </summary>
         public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
         {
-            var licenseInfo = _licenseReader.GetLicenseInfo();
+            var licenseInfo = _licenseReader.GetLicense();
 
             // Get all users
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);

@@ -18,7 +18,7 @@ namespace Oblatix.ManicTime.Server.Users
 
                 foreach (var user in allUsers.Where(a => a.Deleted))
                 {
-                    await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+                    await RemoveAllDeletedUserReferencesAsync(cancellationToken).ConfigureAwait(false);
                 }
             }
         }

@@ -1,12 +1,7 @@
-using Oblatix.ManicTime.Server.Bootstrapper;
-using Oblatix.ManicTime.Server.Security.Passwords;
-using Oblatix.ManicTime.Server.Security.Windows.Users;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Server;
-using Oblatix.ManicTime.Shared.Server.UserCredentialsPathResolver;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.Configuration;
 using System;

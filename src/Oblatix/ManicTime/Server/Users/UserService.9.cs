@@ -9,22 +9,7 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
-        {
-            using var _ = Shared.Profiling.Profiler.Task();
-            var query = UserDatabaseQuery.All.WithUserId(userId);
-            var users = await _userDatabase.GetAsync(query, cancellationToken).ConfigureAwait(false);
-            var user = users.SingleOrDefault();
-            if (user == null)
-            {
-                return null;
-            }
-
-            user = user.SetPrimaryTeamId(primaryTeamId);
-            return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-        }
-        
-        public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken = default)
+        public async Task<ServerUser> UnlockManicTimeUserAsync(IUserSource user, CancellationToken cancellationToken = default)
         {
             using var _ = Shared.Profiling.Profiler.Task();
             var manicTimeUser = (ManicTimeUser)user;
@@ -61,7 +46,7 @@ namespace Oblatix.ManicTime.Server.Users
             using var _ = Shared.Profiling.Profiler.Task();
             foreach (var user in users)
             {
-                await UpdateUserDetailsFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+                await UpdateUserDetailsFromActiveDirectoryAsync([user], cancellationToken).ConfigureAwait(false);
             }   
         }
 

@@ -1,7 +1,5 @@
 using Autofac;
-using Oblatix.ManicTime.Server.Logging;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.Absences.Exceptions;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.Repository;
 using Oblatix.ManicTime.Server.Notifications;
@@ -13,16 +11,11 @@ using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Users.OnPremises;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Authentification;
-using Oblatix.ManicTime.Shared.JsonSerialization;
 using Oblatix.ManicTime.Shared.Multitenancy;
-using Oblatix.ManicTime.Shared.Security.LockedUsers;
-using Oblatix.ManicTime.Shared.Security.ServerRoles;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Shared.LeaveOfAbsence;
 using Oblatix.ManicTime.Shared.Workspaces.Settings;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
@@ -37,7 +30,7 @@ using System.Runtime.Versioning;
 
 namespace Oblatix.ManicTime.Server.Users
 {
-    public class UserService : IUserService
+    public partial class UserService : IUserService
     {
         readonly IUserDatabase _userDatabase;
         readonly ServerRoleDatabase _serverRoleDatabase;
@@ -139,35 +132,10 @@ namespace Oblatix.ManicTime.Server.Users
                 cancellationToken);
         }
 
-        public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources,
-            CancellationToken cancellationToken)
-        {
-            var result = new List<ServerUser>();
-            foreach (var userSource in userSources)
-            {
-                var getOrCreateResult = await GetOrCreateUserAsync(userSource, cancellationToken);
-                result.Add(getOrCreateResult.User);
-            }
-
-            return result.ToArray();
-        }
-
-        public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            var user = await GetAsync(userSource, cancellationToken);
-            var wasCreated = false;
-            if (user == null)
-            {
-                user = await CreateUserAsync(userSource, cancellationToken);
-                wasCreated = true;
-            }
-
-            return new GetOrCreateUserResult(user, wasCreated: wasCreated);
-        }
-
         public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
         {
             ServerUser user = null;
+            if (userSource is not (WindowsAdUser or LocalUser or SamlAccessToken)) return await GetByUserTypeAndKeyAsync(userSource, cancellationToken);
             if (userSource is WindowsAdUser adUserDto)
             {
                 if (TryGetWindowsGroupName(adUserDto.FullName) is { } groupName)
@@ -325,6 +293,7 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
         {
+            if (manicTimeUser is ManicTimeUser) return await CreateManicTimeUserAsync(manicTimeUser, cancellationToken);
             var serverRoles = await _serverRoleDatabase.GetServerRolesAsync(cancellationToken);
             if (manicTimeUser is WindowsAdUser windowsUser)
             {
@@ -431,7 +400,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             ApplicationAccess GetApplicationAccess()
             {
-                return _licenseReader.GetLicenseStatus() switch
+                return _licenseReader.GetLicense() switch
                 {
                     { IsEnabledToAccessProductivityScores: true, IsManicTimeEnabled: true } => global::Oblatix.ManicTime.Shared.Users.ApplicationAccess.Timeline | global::Oblatix.ManicTime.Shared.Users.ApplicationAccess.Productivity,
                     { IsEnabledToAccessProductivityScores: true, IsManicTimeEnabled: false } => global::Oblatix.ManicTime.Shared.Users.ApplicationAccess.Productivity,
@@ -455,7 +424,8 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
         {
-            var applicationAccess = _licenseReader.GetLicenseStatus() switch
+            if (user is ManicTimeUser) return await UnlockManicTimeUserAsync(user, cancellationToken);
+            var applicationAccess = _licenseReader.GetLicense() switch
             {
                 { IsEnabledToAccessProductivityScores: true, IsManicTimeEnabled: true } => global::Oblatix.ManicTime.Shared.Users.ApplicationAccess.Timeline | global::Oblatix.ManicTime.Shared.Users.ApplicationAccess.Productivity,
                 { IsEnabledToAccessProductivityScores: true, IsManicTimeEnabled: false } => global::Oblatix.ManicTime.Shared.Users.ApplicationAccess.Productivity,
@@ -473,6 +443,7 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
         {
+            if (user is ManicTimeUser) return await LockManicTimeUserAsync(user, cancellationToken);
             var permissions = await _userDatabase.LockUserAsync(new() { Username = user.Username }, cancellationToken);
 
             var user2 = await _userDatabase.GetUserByUsernameAsync(user.Username, cancellationToken);

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
+using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared.Screenshots.Settings;
 

@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.Screenshots.Settings;
 
 namespace Oblatix.ManicTime.Shared.AppSettings

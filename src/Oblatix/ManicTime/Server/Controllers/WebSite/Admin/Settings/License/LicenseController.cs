@@ -35,7 +35,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
             if (license == null)
                 return null;
 
-            if (license.Key.KeyType == LicenseType.Trial)
+            if (license.Key.KeyType == KeyKind.OpenSource)
                 return new LicenseViewModel
                        {
                            LicenseType = "trial",
@@ -63,7 +63,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
 
             try
             {
-                var result = _licenseDataProvider.CheckLicenseKey(licenseName?.Trim(), licenseKey?.Trim());
+                var result = _licenseDataProvider.LookupLicense(licenseName?.Trim(), licenseKey?.Trim());
                 if (result == null)
                     return LicenseCheckResult.InvalidLicenseKey;
 

@@ -1,4 +1,4 @@
-namespace Oblatix.ManicTime.Shared.AppSettings
+namespace Oblatix.ManicTime.Server.Settings
 {
     public record CustomWorkTime(DynamicTimePeriod? DynamicTimePeriod);
 

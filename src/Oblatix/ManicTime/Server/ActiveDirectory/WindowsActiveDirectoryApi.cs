@@ -1,0 +1,13 @@
+using System.DirectoryServices.ActiveDirectory;
+using System.Runtime.Versioning;
+
+namespace Oblatix.ManicTime.Server.ActiveDirectory
+{
+    /// <summary>The domains of the machine's Active Directory forest (Windows only).</summary>
+    [SupportedOSPlatform("windows")]
+    public class WindowsActiveDirectoryApi : IActiveDirectoryApi
+    {
+        public ActiveDirectoryDomain[] GetDomains() =>
+            Forest.GetCurrentForest().Domains.Cast<Domain>().Select(d => new ActiveDirectoryDomain(d.Name)).ToArray();
+    }
+}

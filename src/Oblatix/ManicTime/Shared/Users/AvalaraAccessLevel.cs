@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Users
+{
+    public enum AvalaraAccessLevel
+    {
+        None
+    }
+}

@@ -1,0 +1,10 @@
+using Oblatix.ManicTime.Server.Security;
+
+namespace Oblatix.ManicTime.Shared.Users
+{
+    public record GetUserByCredentialsDto
+    {
+        public string Username { get; init; } = "";
+        public PasswordCredentials Credentials { get; init; } = null!;
+    }
+}

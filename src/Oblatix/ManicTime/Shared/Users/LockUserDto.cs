@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Users
+{
+    public record LockUserDto
+    {
+        public string? Username { get; init; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Oblatix.ManicTime.Shared.Users
+{
+    public record UpdateUserWindowsSettings(int UserId, string Sid);
+}
