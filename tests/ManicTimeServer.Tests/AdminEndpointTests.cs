@@ -1,5 +1,7 @@
 using System.Net;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Server.Users;
 using Xunit;
 
 namespace ManicTimeServer.Tests;
@@ -7,11 +9,13 @@ namespace ManicTimeServer.Tests;
 /// <summary>The admin endpoints for licence, setup and screenshots settings, signed in as an administrator.</summary>
 public class AdminEndpointTests
 {
-    private static async Task<ServerProcess> StartSignedInAsync(string? settingsJson = null)
+    private static async Task<ServerProcess> StartSignedInAsync(string? settingsJson = null, Func<string, Task>? prepare = null)
     {
         var server = new ServerProcess();
         if (settingsJson != null)
             File.WriteAllText(Path.Combine(server.DataDir, "ServerSettings.json"), settingsJson);
+        if (prepare != null)
+            await prepare(server.DataDir);
         ServerProcess.AddAdmin(server.DataDir, "-u", "admin", "-p", "secret");
         await server.StartAsync();
         await server.SignInAsync("admin", "secret");
@@ -55,13 +59,18 @@ public class AdminEndpointTests
         CipherSetup.InitializeIv();
         var storedPassword = CipherEngine.Encrypt("client-pw");
         var settings = new JObject { ["DeploymentFile"] = new JObject { ["Server"] = new JObject { ["Password"] = storedPassword } } };
-        using var server = await StartSignedInAsync(settings.ToString());
+        using var server = await StartSignedInAsync(settings.ToString(), async dataDir =>
+        {
+            var users = TestHost.CreateServices(dataDir).GetRequiredService<UserService>();
+            await users.CreateUserAsync(users.CreateUserSource("locked@example.com", lockSecret: "secret"), CancellationToken.None);
+        });
 
         var file = (await GetJsonAsync(server, "/ui-api/setup")).ToString();
         Assert.DoesNotContain("client-pw", file);
         Assert.DoesNotContain(storedPassword, file);
 
         Assert.Equal("OK", await CheckUserAsync(server, "Admin"));
+        Assert.Equal("InactiveUser", await CheckUserAsync(server, "Locked@example.com"));
         Assert.Equal("Invalid", await CheckUserAsync(server, "nobody"));
         Assert.Equal("Invalid", await CheckUserAsync(server, ""));
 
@@ -85,8 +94,8 @@ public class AdminEndpointTests
 
     private static async Task<string> CheckUserAsync(ServerProcess server, string username)
     {
-        var json = await GetJsonAsync(server, $"/ui-api/setup/checkUser?clientUsername={username}&clientPassword=x&updateClientPassword=true");
-        return json.ToString();
+        var response = await server.Client.GetAsync($"/ui-api/setup/checkUser?clientUsername={username}&clientPassword=x&updateClientPassword=true");
+        return (await response.Content.ReadAsStringAsync()).Trim('"');
     }
 
     [Fact]
