@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Shared.LeaveOfAbsence;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Personal.Leave;

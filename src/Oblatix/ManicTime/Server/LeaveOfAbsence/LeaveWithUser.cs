@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Shared.LeaveOfAbsence;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.LeaveOfAbsence

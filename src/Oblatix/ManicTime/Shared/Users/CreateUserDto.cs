@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared.Authentification;
 
 namespace Oblatix.ManicTime.Shared.Users
 {

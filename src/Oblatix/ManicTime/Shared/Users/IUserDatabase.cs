@@ -1,3 +1,5 @@
+using Oblatix.ManicTime.Shared.Security.LockedUsers;
+
 namespace Oblatix.ManicTime.Shared.Users
 {
     /// <summary>

@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Shared.Security.LockedUsers;
 using System.Globalization;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.Storage;

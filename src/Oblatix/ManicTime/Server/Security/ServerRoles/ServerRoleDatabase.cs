@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Shared.Security.ServerRoles;
 using Oblatix.ManicTime.Shared.Storage;
 
 namespace Oblatix.ManicTime.Server.Security.ServerRoles

@@ -1,4 +1,6 @@
-namespace Oblatix.ManicTime.Shared.Users
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Shared.Security.LockedUsers
 {
     public record UnlockUserDto
     {

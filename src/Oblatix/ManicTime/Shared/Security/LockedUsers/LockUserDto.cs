@@ -1,4 +1,4 @@
-namespace Oblatix.ManicTime.Shared.Users
+namespace Oblatix.ManicTime.Shared.Security.LockedUsers
 {
     public record LockUserDto
     {

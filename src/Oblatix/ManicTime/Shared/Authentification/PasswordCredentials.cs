@@ -1,6 +1,7 @@
+using Oblatix.ManicTime.Server.Security;
 using System.Security.Cryptography;
 
-namespace Oblatix.ManicTime.Server.Security
+namespace Oblatix.ManicTime.Shared.Authentification
 {
     /// <summary>A password made ready to store (hash, salt, iterations) that can also tell whether it is the password stored for a user.</summary>
     public sealed class PasswordCredentials
