@@ -1,6 +1,7 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -19,11 +20,8 @@ namespace Oblatix.ManicTime.Server
         {
             var assembly = typeof(AutofacConfigurator).Assembly;
             var services = new ServiceCollection();
-            services.AddLogging(logging =>
-            {
-                if (ApplicationLog.Writer != null)
-                    logging.AddProvider(ApplicationLog.Writer);
-            });
+            services.AddSingleton<ILoggerFactory>(new LoggerFactory(ApplicationLog.Writer == null ? [] : [ApplicationLog.Writer]));
+            services.AddLogging();
             services.AddHttpContextAccessor();
 
             var builder = new ContainerBuilder();
