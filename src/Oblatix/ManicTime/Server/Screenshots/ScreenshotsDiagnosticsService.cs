@@ -1,4 +1,5 @@
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Screenshots;
 
 namespace Oblatix.ManicTime.Server.Screenshots
 {
@@ -18,7 +19,7 @@ namespace Oblatix.ManicTime.Server.Screenshots
         private string? GetUserFolder(string username)
         {
             var settings = globalAppSettings.GetSnapshot();
-            var root = Path.GetFullPath(settings.GetScreenshotsSettings().Dir ?? Path.Combine(settings.DataDir(), "Screenshots"));
+            var root = Path.GetFullPath(ScreenshotStorageConfigurationService.GetScreenshotsDir(settings));
             var invalid = Path.GetInvalidFileNameChars().Append('\\').ToArray();
             var name = string.Concat(username.Select(c => invalid.Contains(c) ? '_' : c));
             var folder = Path.GetFullPath(Path.Combine(root, name));

@@ -35,13 +35,10 @@ namespace Oblatix.ManicTime.Shared.AppSettings
             return new Updater(this, Load());
         }
 
-        private string SettingsFile => Path.Combine(GetSnapshot().DataDir(), "ServerSettings.json");
+        private string SettingsFile => Path.Combine(ResolvePath(Configuration["DataDir"] ?? "Data"), "ServerSettings.json");
 
-        private StoredSettings Load()
-        {
-            var file = Path.Combine(ResolvePath(Configuration["DataDir"] ?? "Data"), "ServerSettings.json");
-            return File.Exists(file) ? JsonConvert.DeserializeObject<StoredSettings>(File.ReadAllText(file)) ?? new() : new();
-        }
+        private StoredSettings Load() =>
+            File.Exists(SettingsFile) ? JsonConvert.DeserializeObject<StoredSettings>(File.ReadAllText(SettingsFile)) ?? new() : new();
 
         private static string ResolvePath(string path) => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, path));
 
