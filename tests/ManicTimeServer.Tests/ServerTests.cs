@@ -2,10 +2,14 @@ using System.Net;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Storage;
+using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 using Xunit;
 
@@ -57,6 +61,8 @@ public class ServerTests
         Assert.Equal(HttpStatusCode.OK, (await server.SignInAsync("jane", "pw")).StatusCode);
 
         Assert.Equal(HttpStatusCode.Forbidden, (await server.Client.GetAsync("/ui-api/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.Client.PostAsync("/ui-api/setup", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.Client.GetAsync("/ui-api/setup/checkUser?clientUsername=jane&clientPassword=&updateClientPassword=true")).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await server.Client.GetAsync("/ui-api/license")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await server.Client.PostAsync("/ui-api/request/DeleteTagRequest", ServerProcess.Json(new { commonId = 1 }))).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await server.Client.PostAsync("/ui-api/request/NoSuchRequest", ServerProcess.Json(new { }))).StatusCode);
@@ -102,6 +108,25 @@ public class ServerTests
         Assert.Equal(100, ((ISupportSampling)excluded).SamplingPercentage);
         Assert.Equal(100, ((ISupportSampling)error).SamplingPercentage);
         Assert.Null(((ISupportSampling)other).SamplingPercentage);
+    }
+
+    [Fact]
+    public async Task StorageAndSettingsUpdater_WorkAgainAfterAFailure()
+    {
+        var services = TestHost.CreateServices(out var dataDir);
+        var database = Path.Combine(dataDir, "ManicTime.db");
+        File.WriteAllText(database, new string('x', 1024));
+        var store = services.GetRequiredService<DocumentStore>();
+        await Assert.ThrowsAsync<SqliteException>(() => store.GetAllAsync<Team>(TeamDatabase.Kind, CancellationToken.None));
+        File.Delete(database);
+        Assert.Empty(await store.GetAllAsync<Team>(TeamDatabase.Kind, CancellationToken.None));
+
+        var settingsFile = Path.Combine(dataDir, "ServerSettings.json");
+        File.WriteAllText(settingsFile, "{ \"Screenshots\": ");
+        var settings = services.GetRequiredService<GlobalAppSettings>();
+        await Assert.ThrowsAnyAsync<Newtonsoft.Json.JsonException>(() => settings.GetUpdaterForGlobalScopeAsync());
+        File.Delete(settingsFile);
+        using var updater = await settings.GetUpdaterForGlobalScopeAsync().WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     internal static async Task<ServerUser> CreateUserAsync(string dataDir, string username, string password)

@@ -150,12 +150,23 @@ public class UserServiceTests
         await _users.RenameDuplicateUsernames(None);
         Assert.Equal("ann", (await _db.GetUserByIdAsync(ann.Id, None)).Username);
         Assert.Equal("Ann_old", (await _db.GetUserByIdAsync(windowsAnn.Id, None)).Username);
+        await _db.UpdateUsername(new("ann", "Anna"), None);
+        await Assert.ThrowsAsync<OperationValidationException>(() => _users.CreateUserAsync(new LocalUser("anna", "x"), None));
 
         await _services.GetRequiredService<DocumentStore>().SaveAsync(TeamDatabase.Kind, "4", new Team(4, "Dev"), None);
         Assert.Equal("Dev", (await _users.SetPrimaryTeamAsync(ann.Id, 4, None)).PrimaryTeam?.Name);
         Assert.Equal(4, (await _db.GetUserByIdAsync(ann.Id, None)).PrimaryTeamId);
         await Assert.ThrowsAsync<NotFoundException>(() => _users.SetPrimaryTeamAsync(ann.Id, 5, None));
         Assert.Null((await _users.SetPrimaryTeamAsync(ann.Id, null, None)).PrimaryTeamId);
+    }
+
+    [Fact]
+    public async Task WindowsGroupMemberGetsAnAccountAndSignsInToIt()
+    {
+        var member = new WindowsAdUser("S-1-5-21-5", "jane", "DOMAIN\\jane", "BUILTIN\\Staff");
+        var jane = await _users.CreateUserAsync(member, None);
+        await _users.CreateUserAsync(new LocalUser("Staff", "pw"), None);
+        Assert.Equal(jane.Id, (await _users.GetAsync(member, None))?.Id);
     }
 
     [Fact]

@@ -7,7 +7,14 @@ namespace Oblatix.ManicTime.Server.ActiveDirectory
     [SupportedOSPlatform("windows")]
     public class WindowsActiveDirectoryApi : IActiveDirectoryApi
     {
-        public ActiveDirectoryDomain[] GetDomains() =>
-            Forest.GetCurrentForest().Domains.Cast<Domain>().Select(d => new ActiveDirectoryDomain(d.Name)).ToArray();
+        public ActiveDirectoryDomain[] GetDomains()
+        {
+            using var forest = Forest.GetCurrentForest();
+            return forest.Domains.Cast<Domain>().Select(d =>
+            {
+                using (d)
+                    return new ActiveDirectoryDomain(d.Name);
+            }).ToArray();
+        }
     }
 }

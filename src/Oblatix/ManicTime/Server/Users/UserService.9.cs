@@ -21,7 +21,7 @@ namespace Oblatix.ManicTime.Server.Users
             }
 
             var query = UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey);
-            var users = await _userDatabase.GetAsync(query, CancellationToken.None).ConfigureAwait(false);
+            var users = await _userDatabase.GetAsync(query, cancellationToken).ConfigureAwait(false);
             var existing = users.SingleOrDefault();
 
             if (existing == null || existing.LockSecret == null)

@@ -153,7 +153,7 @@ namespace Oblatix.ManicTime.Server.Users
                     var checkUser = await _userDatabase.GetUserByWindowsSidAsync(adUserDto.Sid, cancellationToken);
                     if (checkUser != null)
                     {
-                        return null;
+                        return checkUser;
                     }
 
                     var result = await _userDatabase.SetUserWindowsSettingsAsync(new UpdateUserWindowsSettings(user.Id, adUserDto.Sid), cancellationToken);
@@ -301,9 +301,9 @@ namespace Oblatix.ManicTime.Server.Users
             var serverRoles = await _serverRoleDatabase.GetServerRolesAsync(cancellationToken);
             if (manicTimeUser is WindowsAdUser windowsUser)
             {
-                if (TryGetWindowsGroupName(windowsUser.FullName) is { } groupName)
+                if (TryGetWindowsGroupName(windowsUser.FullName) is { } groupName
+                    && await _userDatabase.GetUserByGroupNameAsync(groupName, cancellationToken) is { } existinUser)
                 {
-                    var existinUser = await _userDatabase.GetUserByGroupNameAsync(groupName, cancellationToken);
                     var items = PrepareCopyUserSettingsList(existinUser);
 
                     var result = await _userDatabase.CreateAsync(new()

@@ -32,7 +32,15 @@ namespace Oblatix.ManicTime.Shared.AppSettings
         public async Task<IGlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync(CancellationToken cancellationToken = default)
         {
             await _updateLock.WaitAsync(cancellationToken).ConfigureAwait(false);
-            return new Updater(this, Load());
+            try
+            {
+                return new Updater(this, Load());
+            }
+            catch
+            {
+                _updateLock.Release();
+                throw;
+            }
         }
 
         private string SettingsFile => Path.Combine(ResolvePath(Configuration["DataDir"] ?? "Data"), "ServerSettings.json");
@@ -96,7 +104,8 @@ namespace Oblatix.ManicTime.Shared.AppSettings
             {
                 var file = owner.SettingsFile;
                 Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-                await File.WriteAllTextAsync(file, JsonConvert.SerializeObject(stored, Formatting.Indented), cancellationToken).ConfigureAwait(false);
+                await File.WriteAllTextAsync(file + ".tmp", JsonConvert.SerializeObject(stored, Formatting.Indented), cancellationToken).ConfigureAwait(false);
+                File.Move(file + ".tmp", file, true);
             }
 
             public void Dispose()

@@ -7,6 +7,7 @@ namespace Oblatix.ManicTime.Shared.ConsoleWriting
     {
         private readonly object _syncRoot = new object();
         private readonly StringBuilder _continueOutputBuffer = new StringBuilder();
+        private readonly StringBuilder _continueErrorBuffer = new StringBuilder();
 
         public void Write(ConsoleWriterEntryType entryType, string entry, ConsoleLineEnding lineEnding)
         {
@@ -15,13 +16,14 @@ namespace Oblatix.ManicTime.Shared.ConsoleWriting
                 if (entryType != ConsoleWriterEntryType.Output && entryType != ConsoleWriterEntryType.Error)
                     return;
 
-                _continueOutputBuffer.Append(entry);
+                var buffer = entryType == ConsoleWriterEntryType.Error ? _continueErrorBuffer : _continueOutputBuffer;
+                buffer.Append(entry);
 
                 switch (lineEnding)
                 {
                     case ConsoleLineEnding.EndOfLine:
-                        System.Console.WriteLine(JsonConvert.SerializeObject(new { EntryType = entryType.ToString(), Data = _continueOutputBuffer.ToString() }));
-                        _continueOutputBuffer.Clear();
+                        System.Console.WriteLine(JsonConvert.SerializeObject(new { EntryType = entryType.ToString(), Data = buffer.ToString() }));
+                        buffer.Clear();
                         break;
                     case ConsoleLineEnding.None:
                         break;

@@ -82,11 +82,12 @@ namespace Oblatix.ManicTime.Shared.Storage
             await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
             lock (_createdTables)
             {
-                if (_createdTables.Add(kind))
+                if (!_createdTables.Contains(kind))
                 {
                     using var create = connection.CreateCommand();
                     create.CommandText = "CREATE TABLE IF NOT EXISTS [" + kind + "] (Id TEXT PRIMARY KEY, Json TEXT NOT NULL)";
                     create.ExecuteNonQuery();
+                    _createdTables.Add(kind);
                 }
             }
 

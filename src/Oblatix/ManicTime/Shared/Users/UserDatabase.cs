@@ -71,7 +71,11 @@ namespace Oblatix.ManicTime.Shared.Users
         {
             var user = await GetUserByUsernameAsync(dto.OldUsername, cancellationToken).ConfigureAwait(false)
                 ?? throw new NotFoundException($"User {dto.OldUsername} could not be found.");
-            await ChangeAsync(user.Id, u => u with { Username = dto.NewUsername }, cancellationToken).ConfigureAwait(false);
+            await ChangeAsync(user.Id, u => u with
+            {
+                Username = dto.NewUsername,
+                UserKey = Same(u.UserType, "ManicTime") ? dto.NewUsername.ToLowerInvariant() : u.UserKey
+            }, cancellationToken).ConfigureAwait(false);
         }
 
         public Task<ServerUser?> GetUserByCredentialsAsync(GetUserByCredentialsDto dto, CancellationToken cancellationToken) =>

@@ -57,6 +57,7 @@ public class SetupController : Controller
         bool updateClientPassword,
         CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
         if (string.IsNullOrEmpty(clientUsername))
             return ClientValidStatus.Invalid;
 
@@ -116,6 +117,7 @@ public class SetupController : Controller
     [Route("")]
     public object Post(CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
         Response.ContentType = Shared.Http.MediaTypes.ApplicationJson;
         Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
         var deploymentFile = _globalAppSettings.GetSnapshot().GetDeploymentContent() ?? new();

@@ -6,7 +6,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
 /// <summary>
 /// Runs a tag editor change in the background for the users the request names, one user after the other (stopping at the
 /// first error). Per operation name it remembers the in-progress key while running and the error key when failed, and
-/// forgets it when done; a new start of the same operation replaces its previous state.
+/// forgets it when done; a new start of the same operation replaces its previous state, and clears that of the operation
+/// named to be cancelled.
 /// </summary>
 public class TagEditorLongUpdateTaskRunner(TagEditorService tagEditorService)
 {
@@ -23,7 +24,10 @@ public class TagEditorLongUpdateTaskRunner(TagEditorService tagEditorService)
     {
         var state = new OperationState(inProgressMessageKey, false);
         lock (_operations)
+        {
+            _operations.Remove(cancelOperationName);
             _operations[operationName] = state;
+        }
 
         _ = Task.Run(async () =>
         {
