@@ -42,17 +42,13 @@ namespace Oblatix.ManicTime.Server.Users
         {
             var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
 
-            var licenseAvailableTask = IsUserCountBelowLicenseLimitAsync(cancellationToken);
-            
-            var licenseAvailable = await licenseAvailableTask.ConfigureAwait(false);
+            var licenseAvailable = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
             var allowedOperations = new UsersAllowedOperationsBuilder(
                     new UserAllowedOperationsBuilder(
                         authenticationType, currentUserId, licenseAvailable))
                 .GetAllowedOperations(user);
 
-            var result = allowedOperations.Contains(serverUserOperation);
-            
-            return result;
+            return allowedOperations.Contains(serverUserOperation);
         }
 
         public async Task<ServerUser?> CreateManicTimeUserAsync(IUserSource manicTimeUserSource, CancellationToken cancellationToken)
@@ -62,19 +58,17 @@ namespace Oblatix.ManicTime.Server.Users
             if (string.IsNullOrEmpty(manicTimeUser.LockSecret) || string.IsNullOrEmpty(manicTimeUser.Username) || !manicTimeUser.ValidateEmail())
                 throw new ArgumentException("CreateUser arguments are invalid or missing.");
 
-            var encodePassword = CipherEngine.Encrypt(manicTimeUser.LockSecret);
+            var encryptedLockSecret = CipherEngine.Encrypt(manicTimeUser.LockSecret);
             var licenseAvailable = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
 
             var user = ServerUser.CreateNew("ManicTime", manicTimeUser.UserKey, manicTimeUser.Username, manicTimeUser.DisplayName,
-                password: null, email: null, mobileNumber: null, telegramNumber: null, token: encodePassword);
+                password: null, email: null, mobileNumber: null, telegramNumber: null, token: encryptedLockSecret);
 
             // Automatically create the user as archived if user can't be activated.
             if (!licenseAvailable)
                 user = user.Archive();
 
-            var result = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-
-            return result;
+            return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
         }
 
         public virtual async Task<ServerUser?> DeactivateUserAsync(

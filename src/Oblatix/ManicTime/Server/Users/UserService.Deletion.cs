@@ -10,8 +10,6 @@ using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
-#pragma warning disable IDE1006
-#pragma warning disable CS0108
 
 namespace Oblatix.ManicTime.Server.Users
 {
@@ -23,17 +21,17 @@ namespace Oblatix.ManicTime.Server.Users
             var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
             if (user == null || user.Deleted)
                 return;
-            user = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
+            await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
             await RemoveAllDeletedUserReferencesAsync(cancellationToken).ConfigureAwait(false);
         }
 
         public async Task DeleteUserCustomWorkTime(int userId, CancellationToken cancellationToken)
         {
             var globalAppSettings = _globalAppSettings.GetSnapshot();
-            var openIdConnecEnabled = globalAppSettings.AuthenticationType() == "OpenIdConnect";
-            var supportsMultitenancy = openIdConnecEnabled && globalAppSettings.MultitenancyEnabled();
+            var openIdConnectEnabled = globalAppSettings.AuthenticationType() == "OpenIdConnect";
+            var supportsMultitenancy = openIdConnectEnabled && globalAppSettings.MultitenancyEnabled();
 
-            using (var updater = openIdConnecEnabled && supportsMultitenancy
+            using (var updater = openIdConnectEnabled && supportsMultitenancy
                 ? await _globalAppSettings.GetUpdaterAsync(CancellationToken.None)
                 : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None))
             {

@@ -47,8 +47,7 @@ namespace Oblatix.ManicTime.Server.Users
             {
                 var usersQuery = UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey);
                 var users = await _userDatabase.GetAsync(usersQuery, cancellationToken).ConfigureAwait(false);
-                var user = users.SingleOrDefault();
-                return user;
+                return users.SingleOrDefault();
             }
         }
     }

@@ -10,8 +10,6 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        #region IUserService implementation
-
         /// <summary>
         /// Gets or creates user based on user source details.
         /// </summary>
@@ -35,7 +33,7 @@ namespace Oblatix.ManicTime.Server.Users
                     throw new UserNotFoundException();
 
                 // User doesn't exist, create a new one
-                using var _2 = Profiler.Task("CreateUser");
+                using var createUserTask = Profiler.Task("CreateUser");
 
                 var userDetails = await userSource.GetUserDetailsAsync(TimeSpan.FromSeconds(10), cancellationToken);
 
@@ -127,7 +125,5 @@ namespace Oblatix.ManicTime.Server.Users
             // Validate user count
             return users.Length < (licenseInfo?.Limits.MaxUsers ?? 1);
         }
-
-        #endregion
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users
@@ -11,7 +12,7 @@ namespace Oblatix.ManicTime.Server.Users
     {
         public async Task<ServerUser> UnlockManicTimeUserAsync(IUserSource user, CancellationToken cancellationToken = default)
         {
-            using var _ = Shared.Profiling.Profiler.Task();
+            using var _ = Profiler.Task();
             var manicTimeUser = (ManicTimeUser)user;
 
             if (String.IsNullOrEmpty(manicTimeUser.LockSecret) == true || String.IsNullOrEmpty(manicTimeUser.Password) == true
@@ -43,7 +44,7 @@ namespace Oblatix.ManicTime.Server.Users
         
         public async Task UpdateNamesFromActiveDirectory(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
         {
-            using var _ = Shared.Profiling.Profiler.Task();
+            using var _ = Profiler.Task();
             foreach (var user in users)
             {
                 await UpdateUserDetailsFromActiveDirectoryAsync([user], cancellationToken).ConfigureAwait(false);
@@ -52,7 +53,7 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken = default)
         {
-            using var _ = Shared.Profiling.Profiler.Task();
+            using var _ = Profiler.Task();
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
             var user = users.SingleOrDefault();
             if (user == null)

@@ -8,6 +8,7 @@ using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.SamlTokens;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.SingleSignOn.Saml;
 using Oblatix.ManicTime.Server.Users.OnPremises;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
@@ -131,8 +132,8 @@ namespace Oblatix.ManicTime.Server.Users
         [SupportedOSPlatform("windows")]
         public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
         {
-            var users = await _getOrCreateUserLock.WithLockAsync(
-                global::Oblatix.ManicTime.Shared.Users.UserSourceExtensions.UserSourceKey.Default,
+            await _getOrCreateUserLock.WithLockAsync(
+                UserSourceExtensions.UserSourceKey.Default,
                 cancellationToken);
         }
 
@@ -156,7 +157,7 @@ namespace Oblatix.ManicTime.Server.Users
                         return checkUser;
                     }
 
-                    var result = await _userDatabase.SetUserWindowsSettingsAsync(new UpdateUserWindowsSettings(user.Id, adUserDto.Sid), cancellationToken);
+                    await _userDatabase.SetUserWindowsSettingsAsync(new UpdateUserWindowsSettings(user.Id, adUserDto.Sid), cancellationToken);
                     user = user with { WindowsSid = adUserDto.Sid };
                     return user;
                 }
@@ -213,7 +214,7 @@ namespace Oblatix.ManicTime.Server.Users
             }
             else if (userSource is SamlAccessToken samlAccessToken)
             {
-                var groupRoles = global::Oblatix.ManicTime.Server.SingleSignOn.Saml.SamlClaimsMapper.MapToUserGroupRoles(samlAccessToken, _globalAppSettings.SingleSignOn.SamlSettings.ManicTimeGroupRoles);
+                var groupRoles = SamlClaimsMapper.MapToUserGroupRoles(samlAccessToken, _globalAppSettings.SingleSignOn.SamlSettings.ManicTimeGroupRoles);
 
                 if (samlAccessToken.Groups?.Any() == true)
                 {
@@ -302,9 +303,9 @@ namespace Oblatix.ManicTime.Server.Users
             if (manicTimeUser is WindowsAdUser windowsUser)
             {
                 if (TryGetWindowsGroupName(windowsUser.FullName) is { } groupName
-                    && await _userDatabase.GetUserByGroupNameAsync(groupName, cancellationToken) is { } existinUser)
+                    && await _userDatabase.GetUserByGroupNameAsync(groupName, cancellationToken) is { } existingGroupUser)
                 {
-                    var items = PrepareCopyUserSettingsList(existinUser);
+                    var items = PrepareCopyUserSettingsList(existingGroupUser);
 
                     var result = await _userDatabase.CreateAsync(new()
                     {
@@ -315,12 +316,12 @@ namespace Oblatix.ManicTime.Server.Users
                         Email = windowsUser.MailAddress,
                         Credentials = null,
                         IsActive = true,  
-                        Scopes = existinUser.Scopes, // group subaccounts have the same tenants as their group
-                        Roles = existinUser.Roles, // group subaccounts have the same roles as their group
+                        Scopes = existingGroupUser.Scopes, // group subaccounts have the same tenants as their group
+                        Roles = existingGroupUser.Roles, // group subaccounts have the same roles as their group
                         IncludePublic = false,
-                        AvalaraAccessLevel = existinUser.AvalaraAccessLevel,
-                        ProductivityScoresAccessLevel = existinUser.ProductivityScoresAccessLevel,
-                        ApplicationAccess = existinUser.ApplicationAccess
+                        AvalaraAccessLevel = existingGroupUser.AvalaraAccessLevel,
+                        ProductivityScoresAccessLevel = existingGroupUser.ProductivityScoresAccessLevel,
+                        ApplicationAccess = existingGroupUser.ApplicationAccess
                     }, cancellationToken);
 
                     var newId = result.Id;
@@ -417,7 +418,7 @@ namespace Oblatix.ManicTime.Server.Users
             {
                 HashSet<string> copySettingsFromGroup = [
                     LocalSetting.SettingName,
-                    global::Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings.WorkspaceSetting.SettingName,
+                    WorkspaceSetting.SettingName,
                     ProductivityCalculationSettings.SettingName
                 ];
 
@@ -441,8 +442,8 @@ namespace Oblatix.ManicTime.Server.Users
                 Username = user.Username,
                 ApplicationAccess = applicationAccess
             }, cancellationToken);
-            var user2 = await _userDatabase.GetUserByUsernameAsync(user.Username, cancellationToken);
-            return user2 with { Scopes = permissions.Scopes, Roles = permissions.Roles };
+            var changedUser = await _userDatabase.GetUserByUsernameAsync(user.Username, cancellationToken);
+            return changedUser with { Scopes = permissions.Scopes, Roles = permissions.Roles };
         }
 
         public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
@@ -450,16 +451,16 @@ namespace Oblatix.ManicTime.Server.Users
             if (user is ManicTimeUser) return await LockManicTimeUserAsync(user, cancellationToken);
             var permissions = await _userDatabase.LockUserAsync(new() { Username = user.Username }, cancellationToken);
 
-            var user2 = await _userDatabase.GetUserByUsernameAsync(user.Username, cancellationToken);
-            return user2 with { Scopes = permissions.Scopes, Roles = permissions.Roles };
+            var changedUser = await _userDatabase.GetUserByUsernameAsync(user.Username, cancellationToken);
+            return changedUser with { Scopes = permissions.Scopes, Roles = permissions.Roles };
         }
 
         public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
         {
             var team = primaryTeamId == null ? null : await _teamDatabase.GetTeamAsync(primaryTeamId.Value, cancellationToken);
             await _userDatabase.SetPrimaryTeamAsync(new SetPrimaryTeamDto { UserId = userId, PrimaryTeamId = primaryTeamId }, cancellationToken);
-            var u = await _userDatabase.GetUserByIdAsync(userId, cancellationToken);
-            return u with { PrimaryTeam = team };
+            var user = await _userDatabase.GetUserByIdAsync(userId, cancellationToken);
+            return user with { PrimaryTeam = team };
         }
         private static string GetWithoutDomain(string username)
         {
@@ -476,8 +477,7 @@ namespace Oblatix.ManicTime.Server.Users
         {
             if (windowsFullName.StartsWith("BUILTIN\\"))
             {
-                var groupName = windowsFullName[8..];
-                return groupName;
+                return windowsFullName[8..];
             }
             return null;
         }
