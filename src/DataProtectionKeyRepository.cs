@@ -58,10 +58,9 @@ internal class DataProtectionKeyRepository : IXmlRepository {
         try {
             xml = XmlAesCrypto.DecryptXml(File.ReadAllBytes(file));
         }
-        catch (Exception exInner) {
-            _log.LogError(exInner, "Error: Cannot read XML from '{File}'", file);
+        catch (Exception ex) {
+            _log.LogError(ex, "Error: Cannot read XML from '{File}'", file);
 
-            xml = null;
             File.Delete(file);
         }
 
@@ -69,6 +68,6 @@ internal class DataProtectionKeyRepository : IXmlRepository {
     }
 
     private DirectoryInfo DirKeys() {
-        return new DirectoryInfo(System.IO.Path.Combine(_global.DataDir(), "_keys"));
+        return new DirectoryInfo(Path.Combine(_global.DataDir(), "_keys"));
     }
 }

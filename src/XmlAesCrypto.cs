@@ -29,9 +29,7 @@ internal static class XmlAesCrypto {
         using var cs         = new CryptoStream(ms, encryptor, CryptoStreamMode.Write);
         xml.Save(cs);
         cs.FlushFinalBlock();
-        var output = ms.ToArray();
-        ms.Position = 0;
-        return output;
+        return ms.ToArray();
     }
 
     public static XElement DecryptXml(byte[] encrypted) {

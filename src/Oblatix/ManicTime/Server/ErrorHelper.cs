@@ -19,14 +19,14 @@ namespace Oblatix.ManicTime.Server
 
         public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
         {
-            var timelineData = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var timelineData = await GetTimelineDetailsAsync(timelineKey, cancellationToken).ConfigureAwait(false);
 
             return timelineData == null
                 ? $"Error on timeline {timelineKey}. {ex}"
                 : $"Error on timeline {timelineData.Item1}, {timelineData.Item2}, {timelineData.Item3}, {timelineData.Item4}. {ex}";
         }
 
-        private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+        private async Task<Tuple<string, string, string, string>?> GetTimelineDetailsAsync(string timelineKey, CancellationToken cancellationToken)
         {
             try
             {

@@ -29,7 +29,7 @@ namespace Oblatix.ManicTime.Server.AppInsights
                 var loggerFactory = app.ApplicationServices.GetService<ILoggerFactory>();
                 var logger        = loggerFactory.CreateLogger(typeof(AppInsightsConfigurationExtensions).FullName!);
                 logger.LogInformation("Sampling enabled: " + samplingSettings.ToJson());
-            };
+            }
 
             return app;
         }

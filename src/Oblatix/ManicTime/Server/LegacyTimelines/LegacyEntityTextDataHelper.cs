@@ -53,11 +53,11 @@ public static class LegacyEntityTextDataHelper
     public static string? GetTextDataFromActivity(
         string schemaName,
         string entityTypeName,
-        int? relactedActivityId,
+        int? relatedActivityId,
         string? activityNotes,
         ExpandoObject? other)
     {
-        return GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+        return GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
     }
 
     public static string? GetTextDataFromGroup(

@@ -66,8 +66,8 @@ public class SetupController : Controller
             var appSettings = _globalAppSettings.GetSnapshot();
             if (appSettings.AuthenticationType() != "ManicTime")
             {
-                var array = clientUsername.Split('\\');
-                if (array.Length != 2)
+                var domainAndUsername = clientUsername.Split('\\');
+                if (domainAndUsername.Length != 2)
                     return ClientValidStatus.Invalid;
                 if (!updateClientPassword)
                 {
@@ -75,7 +75,7 @@ public class SetupController : Controller
                     DeploymentFileHelper.PreparePassword(deploymentFile, false);
                     clientPassword = deploymentFile?.Server?.Password;
                 }
-                return CheckWindowsUser(array[0], array[1], clientPassword)
+                return CheckWindowsUser(domainAndUsername[0], domainAndUsername[1], clientPassword)
                     ? ClientValidStatus.OK
                     : ClientValidStatus.InvalidUser;
             }
@@ -97,12 +97,12 @@ public class SetupController : Controller
     [SupportedOSPlatform("windows")]
     private bool CheckWindowsUser(string clientDomain, string clientUsername, string clientPassword)
     {
-        var contextType1 = clientDomain.EqualsIgnoringCase(Environment.MachineName)
+        var contextType = clientDomain.EqualsIgnoringCase(Environment.MachineName)
             ? ContextType.Machine
             : ContextType.Domain;
         try
         {
-            using var context = new PrincipalContext(contextType1, clientDomain);
+            using var context = new PrincipalContext(contextType, clientDomain);
             return context.ValidateCredentials(clientUsername, clientPassword);
         }
         catch (Exception exc)

@@ -45,12 +45,12 @@ public class GetPersonalLeaveChartRequestHandler(
         var response = GetPersonalLeaveChartResponseFactory.Create(allLeaves, rangeService,
             from, to, workFreeDays, additionalWorkDays);
 
-        var weekends = GetWeekendsAndWorkFreeDaysAsync(from, to);
+        var weekends = GetWeekendsAndWorkFreeDays(from, to);
         response = response with { Items = [.. response.Items, .. weekends] };
         return response;
     }
 
-    private LeaveChartModelItem[] GetWeekendsAndWorkFreeDaysAsync(DateOnly from, DateOnly to)
+    private LeaveChartModelItem[] GetWeekendsAndWorkFreeDays(DateOnly from, DateOnly to)
     {
 
         var rangeService = _rangeServiceProvider.Create();
@@ -62,8 +62,8 @@ public class GetPersonalLeaveChartRequestHandler(
         var workFreeDays = settings.GetWorkFreeDays().Where(a => from <= a.Key && a.Key <= to).ToDictionary();
         var additionalWorkDays = settings.GetAdditionalWorkDays().Where(a => from <= a.Key && a.Key <= to).ToDictionary();
 
-        var items = weekends.Union(workFreeDays.Keys).Select(a => (a, Models: DayWorkTypeInfoModel.Create(a, workFreeDays, additionalWorkDays, a.IsWeekend())));
-        return [.. items.Select(a => new LeaveChartModelItem(a.a, DayWorkTypeInfoViewModel.CreateFromModel(a.Models)))];
+        var items = weekends.Union(workFreeDays.Keys).Select(a => (Day: a, Model: DayWorkTypeInfoModel.Create(a, workFreeDays, additionalWorkDays, a.IsWeekend())));
+        return [.. items.Select(a => new LeaveChartModelItem(a.Day, DayWorkTypeInfoViewModel.CreateFromModel(a.Model)))];
 
     }
 }
